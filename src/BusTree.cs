@@ -3,7 +3,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Text;
 using DD.Comm;
-using TestSequence;
+using static DDCommTestApp.TestSequence;
 
 namespace DDCommTestApp
 {

@@ -11,11 +11,6 @@ namespace DDCommTestApp
 	using System.Threading;
 
 	using DD.Comm;
-	using DD.Comm.Dataset;
-	using DD.Comm.Dataset.API;
-	using DD.Comm.Param;
-	using DD.Comm.RDS;
-	using DD.Comm.Request;
 
 
 	public class ParameterForm : Form

@@ -166,7 +166,7 @@ namespace DDCommTestApp
                     dts.date.year = (ushort)dateval.Year;
 
                     // Extract the time.
-                    dts.time.hour = (ushort)(dateval.Hour << 4);
+                    dts.time.hour = (ushort)dateval.Hour;
                     dts.time.minute = (ushort)dateval.Minute;
                     dts.time.second = (ushort)dateval.Second;
                     dts.time.millisecond = (ushort)dateval.Millisecond;

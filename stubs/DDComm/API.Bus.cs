@@ -1,0 +1,330 @@
+// Stand-in for the outside fieldbus library DD.Comm (see README.md): buses, their configuration, the node scan
+// and passthrough, over the simulated network.
+namespace DD.Comm
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Linq;
+	using System.Runtime.CompilerServices;
+	using System.Text;
+
+	public static partial class API
+	{
+		public static uint DDCommGetBusCount(ref uint count)
+		{
+			lock (sync)
+			{
+				uint r = Ready();
+				if (r == 0)
+					count = (uint)sim.Buses.Count;
+				return Answer(r);
+			}
+		}
+
+		public static uint DDCommEnumerateBuses(uint index, StringBuilder busId)
+		{
+			lock (sync)
+			{
+				uint r = Ready();
+				if (r == 0)
+					r = index < sim.Buses.Count ? Write(busId, sim.Buses[(int)index].Id) : Result.NotFound;
+				return Answer(r);
+			}
+		}
+
+		/// <summary>
+		/// Each call gives a new handle, with its own subscriptions and passthrough mode.
+		/// </summary>
+		public static uint DDCommBusGetHandle(string busId, out IntPtr hBus)
+		{
+			lock (sync)
+			{
+				hBus = IntPtr.Zero;
+				uint r = Ready();
+				Bus bus = r == 0 ? sim.Buses.Find(b => b.Id == busId) : null;
+				if (r == 0 && bus == null)
+					r = Result.NotFound;
+				if (r == 0)
+					hBus = Add(new BusHandle(bus));
+				return Answer(r);
+			}
+		}
+
+		public static uint DDCommBusReleaseHandle(IntPtr hBus)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0)
+					handles.Remove((long)hBus);
+				return Answer(r);
+			}
+		}
+
+		public static uint DDCommBusOpen(IntPtr hBus)
+		{
+			return SetOpen(hBus, true);
+		}
+
+		public static uint DDCommBusClose(IntPtr hBus)
+		{
+			return SetOpen(hBus, false);
+		}
+
+		/// <summary>
+		/// Tracks the state but refuses nothing for it: the app opens nodes before the bus, and some jobs never
+		/// open the bus at all.
+		/// </summary>
+		static uint SetOpen(IntPtr hBus, bool open, [CallerMemberName] string call = null)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0)
+				{
+					Trace(LogLevel.Debug, String.Format("bus {0} {1} (was {2})", b.Bus.Id, open ? "opened" : "closed", b.Open ? "open" : "closed"));
+					b.Open = open;
+				}
+				return Answer(r, call);
+			}
+		}
+
+		public static uint DDCommBusSubscribeNotification(IntPtr hBus, DDCommNotificationFn fn, IntPtr context)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0)
+					b.Subscribers.Add(Tuple.Create(fn, context));
+				return Answer(r);
+			}
+		}
+
+		public static uint DDCommBusUnsubscribeNotification(IntPtr hBus, DDCommNotificationFn fn, IntPtr context)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0)
+					b.Subscribers.Remove(Tuple.Create(fn, context));
+				return Answer(r);
+			}
+		}
+
+		/// <summary>
+		/// The scan: the drives present now, as the bus's Nodes attribute lists them, become the node list.
+		/// </summary>
+		public static uint DDCommBusRefreshNodeListWait(IntPtr hBus, RequestPriority priority, uint timeout)
+		{
+			BusHandle b;
+			uint r = FindUnlocked(hBus, out b);
+			if (r == 0)
+				r = RunWait(b, request =>
+				{
+					lock (sync)
+						b.Bus.Scanned = b.Bus.Present.ToList();
+					return Result.Success;
+				});
+			return Answer(r);
+		}
+
+		/// <summary>
+		/// The nodes that the last scan found; none before one.
+		/// </summary>
+		public static uint DDCommBusGetNodeCount(IntPtr hBus, out uint count)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				count = r == 0 ? (uint)b.Bus.Scanned.Count : 0;
+				return Answer(r);
+			}
+		}
+
+		public static uint DDCommBusEnumerateNodes(IntPtr hBus, uint index, StringBuilder nodeAddress)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0)
+					r = index < b.Bus.Scanned.Count ? Write(nodeAddress, b.Bus.Scanned[(int)index]) : Result.NotFound;
+				return Answer(r);
+			}
+		}
+
+		/// <summary>
+		/// The owning plugin's description, and the bus id in a buffer of the given size.
+		/// </summary>
+		public static uint DDCommBusGetDescription(IntPtr hBus, out BusPluginDesc desc, StringBuilder busId, uint size)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				desc = r == 0 ? b.Bus.Plugin : new BusPluginDesc();
+				if (r == 0)
+					r = Write(busId, b.Bus.Id, size);
+				return Answer(r);
+			}
+		}
+
+		/// <summary>
+		/// Sets one attribute; an attribute or value that would not read back as one pair is an invalid argument.
+		/// </summary>
+		public static uint DDCommBusSetConfigurationAttribute(IntPtr hBus, string attribute, string value)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				var pair = r == 0 ? Bus.ParseConfiguration(attribute + "=" + value) : null;
+				if (r == 0 && (pair == null || pair.Count != 1))
+					r = Result.InvalidArgument;
+				if (r == 0)
+					b.Bus.Configuration[pair.Keys.First()] = pair.Values.First();
+				return Answer(r);
+			}
+		}
+
+		/// <summary>
+		/// Replaces the whole configuration; a malformed string is an invalid argument and changes nothing.
+		/// </summary>
+		public static uint DDCommBusSetConfiguration(IntPtr hBus, string configuration)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				var parsed = r == 0 ? Bus.ParseConfiguration(configuration) : null;
+				if (r == 0 && parsed == null)
+					r = Result.InvalidArgument;
+				if (r == 0)
+					b.Bus.Configuration = parsed;
+				return Answer(r);
+			}
+		}
+
+		public static uint DDCommBusGetConfiguration(IntPtr hBus, StringBuilder configuration)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0)
+					r = Write(configuration, Bus.FormatConfiguration(b.Bus.Configuration));
+				return Answer(r);
+			}
+		}
+
+		/// <summary>
+		/// Back to the default that the data file gives.
+		/// </summary>
+		public static uint DDCommBusResetConfiguration(IntPtr hBus)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0)
+					b.Bus.Configuration = Bus.ParseConfiguration(b.Bus.DefaultConfiguration);
+				return Answer(r);
+			}
+		}
+
+		/// <summary>
+		/// The configuration to carry to another bus: every attribute but Nodes, which says what is present here.
+		/// </summary>
+		public static uint DDCommBusGetTransferableConfiguration(IntPtr hBus, StringBuilder configuration)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0)
+					r = Write(configuration, Bus.FormatConfiguration(b.Bus.Configuration.Where(a => a.Key != "Nodes")));
+				return Answer(r);
+			}
+		}
+
+		/// <summary>
+		/// In passthrough mode the simulated device on the bus echoes what is written to it.
+		/// </summary>
+		public static uint DDCommBusPassthroughEnter(IntPtr hBus)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0 && b.Passthrough == null)
+					b.Passthrough = new Queue<byte>();
+				return Answer(r);
+			}
+		}
+
+		public static uint DDCommBusPassthroughLeave(IntPtr hBus)
+		{
+			lock (sync)
+			{
+				BusHandle b;
+				uint r = Find(hBus, out b);
+				if (r == 0 && b.Passthrough == null)
+					r = Result.WrongState;
+				if (r == 0)
+					b.Passthrough = null;
+				return Answer(r);
+			}
+		}
+
+		public static uint DDCommBusPassthroughWriteWait(IntPtr hBus, RequestPriority priority, byte[] buffer, uint count, out uint written, uint timeout)
+		{
+			BusHandle b;
+			uint n = 0;
+			uint r = FindUnlocked(hBus, out b);
+			if (r == 0)
+				r = RunWait(b, request =>
+				{
+					lock (sync)
+					{
+						if (b.Passthrough == null)
+							return Result.WrongState;
+						foreach (byte data in buffer.Take((int)count))
+							b.Passthrough.Enqueue(data);
+						n = count;
+						return Result.Success;
+					}
+				});
+			written = n;
+			return Answer(r);
+		}
+
+		/// <summary>
+		/// Answers at once with up to count of the bytes queued.
+		/// </summary>
+		public static uint DDCommBusPassthroughReadWait(IntPtr hBus, RequestPriority priority, byte[] buffer, uint count, out uint read, uint timeout)
+		{
+			BusHandle b;
+			uint n = 0;
+			uint r = FindUnlocked(hBus, out b);
+			if (r == 0)
+				r = RunWait(b, request =>
+				{
+					lock (sync)
+					{
+						if (b.Passthrough == null)
+							return Result.WrongState;
+						for (; n < count && b.Passthrough.Count > 0; ++n)
+							buffer[n] = b.Passthrough.Dequeue();
+						return Result.Success;
+					}
+				});
+			read = n;
+			return Answer(r);
+		}
+	}
+}
