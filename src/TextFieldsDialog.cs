@@ -40,6 +40,8 @@ namespace DDCommTestApp
 			this.btnOK.TabIndex = 2 * labels.Length;
 			this.btnOK.Text = "OK";
 			this.btnCancel = new System.Windows.Forms.Button();
+			// Cancel closes the dialog even while a box holds text that does not validate.
+			this.btnCancel.CausesValidation = false;
 			this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.btnCancel.Location = new System.Drawing.Point(235, y);
 			this.btnCancel.Size = new System.Drawing.Size(75, 23);

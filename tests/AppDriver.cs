@@ -38,6 +38,11 @@ namespace DDCommTestApp.Tests
 			get { return (ListBox)Form.Controls.Find("pluginListView", true)[0]; }
 		}
 
+		public void ClearLog()
+		{
+			Form.Controls.Find("logWindow1", true)[0].Text = "";
+		}
+
 		/// <summary>
 		/// Chooses a menu item by the texts on the way to it, e.g. "Bus", "Enumerate buses".
 		/// </summary>
@@ -109,7 +114,7 @@ namespace DDCommTestApp.Tests
 				Select(bus);
 				Menu("Bus", "Scan selected bus");
 				WaitFor("Function DDCommBusRefreshNodeListWait returned 0x0");
-				Form.Controls.Find("logWindow1", true)[0].Text = "";
+				ClearLog();
 			}
 			Menu("Bus", "Enumerate nodes");
 			return this;
