@@ -5,7 +5,6 @@ namespace DD.Comm
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
-	using System.Runtime.CompilerServices;
 	using System.Text;
 
 	public static partial class API
@@ -52,67 +51,46 @@ namespace DD.Comm
 
 		public static uint DDCommBusReleaseHandle(IntPtr hBus)
 		{
-			lock (sync)
-			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0)
-					handles.Remove((long)hBus);
-				return Answer(r);
-			}
+			return With<BusHandle>(hBus, b => Drop(hBus));
 		}
 
 		public static uint DDCommBusOpen(IntPtr hBus)
 		{
-			return SetOpen(hBus, true);
+			return With<BusHandle>(hBus, b => SetOpen(b, true));
 		}
 
 		public static uint DDCommBusClose(IntPtr hBus)
 		{
-			return SetOpen(hBus, false);
+			return With<BusHandle>(hBus, b => SetOpen(b, false));
 		}
 
 		/// <summary>
 		/// Tracks the state but refuses nothing for it: the app opens nodes before the bus, and some jobs never
 		/// open the bus at all.
 		/// </summary>
-		static uint SetOpen(IntPtr hBus, bool open, [CallerMemberName] string call = null)
+		static uint SetOpen(BusHandle b, bool open)
 		{
-			lock (sync)
-			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0)
-				{
-					Trace(LogLevel.Debug, String.Format("bus {0} {1} (was {2})", b.Bus.Id, open ? "opened" : "closed", b.Open ? "open" : "closed"));
-					b.Open = open;
-				}
-				return Answer(r, call);
-			}
+			Trace(LogLevel.Debug, String.Format("bus {0} {1} (was {2})", b.Bus.Id, open ? "opened" : "closed", b.Open ? "open" : "closed"));
+			b.Open = open;
+			return Result.Success;
 		}
 
 		public static uint DDCommBusSubscribeNotification(IntPtr hBus, DDCommNotificationFn fn, IntPtr context)
 		{
-			lock (sync)
+			return With<BusHandle>(hBus, b =>
 			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0)
-					b.Subscribers.Add(Tuple.Create(fn, context));
-				return Answer(r);
-			}
+				b.Subscribers.Add(Tuple.Create(fn, context));
+				return Result.Success;
+			});
 		}
 
 		public static uint DDCommBusUnsubscribeNotification(IntPtr hBus, DDCommNotificationFn fn, IntPtr context)
 		{
-			lock (sync)
+			return With<BusHandle>(hBus, b =>
 			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0)
-					b.Subscribers.Remove(Tuple.Create(fn, context));
-				return Answer(r);
-			}
+				b.Subscribers.Remove(Tuple.Create(fn, context));
+				return Result.Success;
+			});
 		}
 
 		/// <summary>
@@ -120,16 +98,11 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusRefreshNodeListWait(IntPtr hBus, RequestPriority priority, uint timeout)
 		{
-			BusHandle b;
-			uint r = FindUnlocked(hBus, out b);
-			if (r == 0)
-				r = RunWait(b, request =>
-				{
-					lock (sync)
-						b.Bus.Scanned = b.Bus.Present.ToList();
-					return Result.Success;
-				});
-			return Answer(r);
+			return Wait<BusHandle>(hBus, b =>
+			{
+				b.Bus.Scanned = b.Bus.Present.ToList();
+				return Result.Success;
+			});
 		}
 
 		/// <summary>
@@ -137,25 +110,12 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusGetNodeCount(IntPtr hBus, out uint count)
 		{
-			lock (sync)
-			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				count = r == 0 ? (uint)b.Bus.Scanned.Count : 0;
-				return Answer(r);
-			}
+			return Get(hBus, (BusHandle b) => (uint)b.Bus.Scanned.Count, out count);
 		}
 
 		public static uint DDCommBusEnumerateNodes(IntPtr hBus, uint index, StringBuilder nodeAddress)
 		{
-			lock (sync)
-			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0)
-					r = index < b.Bus.Scanned.Count ? Write(nodeAddress, b.Bus.Scanned[(int)index]) : Result.NotFound;
-				return Answer(r);
-			}
+			return With<BusHandle>(hBus, b => index < b.Bus.Scanned.Count ? Write(nodeAddress, b.Bus.Scanned[(int)index]) : Result.NotFound);
 		}
 
 		/// <summary>
@@ -163,15 +123,14 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusGetDescription(IntPtr hBus, out BusPluginDesc desc, StringBuilder busId, uint size)
 		{
-			lock (sync)
+			BusPluginDesc plugin = new BusPluginDesc();
+			uint r = With<BusHandle>(hBus, b =>
 			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				desc = r == 0 ? b.Bus.Plugin : new BusPluginDesc();
-				if (r == 0)
-					r = Write(busId, b.Bus.Id, size);
-				return Answer(r);
-			}
+				plugin = b.Bus.Plugin;
+				return Write(busId, b.Bus.Id, size);
+			});
+			desc = plugin;
+			return r;
 		}
 
 		/// <summary>
@@ -179,17 +138,14 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusSetConfigurationAttribute(IntPtr hBus, string attribute, string value)
 		{
-			lock (sync)
+			return With<BusHandle>(hBus, b =>
 			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				var pair = r == 0 ? Bus.ParseConfiguration(attribute + "=" + value) : null;
-				if (r == 0 && (pair == null || pair.Count != 1))
-					r = Result.InvalidArgument;
-				if (r == 0)
-					b.Bus.Configuration[pair.Keys.First()] = pair.Values.First();
-				return Answer(r);
-			}
+				var pair = Bus.ParseConfiguration(attribute + "=" + value);
+				if (pair == null || pair.Count != 1)
+					return Result.InvalidArgument;
+				b.Bus.Configuration[pair.Keys.First()] = pair.Values.First();
+				return Result.Success;
+			});
 		}
 
 		/// <summary>
@@ -197,29 +153,19 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusSetConfiguration(IntPtr hBus, string configuration)
 		{
-			lock (sync)
+			return With<BusHandle>(hBus, b =>
 			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				var parsed = r == 0 ? Bus.ParseConfiguration(configuration) : null;
-				if (r == 0 && parsed == null)
-					r = Result.InvalidArgument;
-				if (r == 0)
-					b.Bus.Configuration = parsed;
-				return Answer(r);
-			}
+				var parsed = Bus.ParseConfiguration(configuration);
+				if (parsed == null)
+					return Result.InvalidArgument;
+				b.Bus.Configuration = parsed;
+				return Result.Success;
+			});
 		}
 
 		public static uint DDCommBusGetConfiguration(IntPtr hBus, StringBuilder configuration)
 		{
-			lock (sync)
-			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0)
-					r = Write(configuration, Bus.FormatConfiguration(b.Bus.Configuration));
-				return Answer(r);
-			}
+			return With<BusHandle>(hBus, b => Write(configuration, Bus.FormatConfiguration(b.Bus.Configuration)));
 		}
 
 		/// <summary>
@@ -227,14 +173,11 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusResetConfiguration(IntPtr hBus)
 		{
-			lock (sync)
+			return With<BusHandle>(hBus, b =>
 			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0)
-					b.Bus.Configuration = Bus.ParseConfiguration(b.Bus.DefaultConfiguration);
-				return Answer(r);
-			}
+				b.Bus.Configuration = Bus.ParseConfiguration(b.Bus.DefaultConfiguration);
+				return Result.Success;
+			});
 		}
 
 		/// <summary>
@@ -242,14 +185,7 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusGetTransferableConfiguration(IntPtr hBus, StringBuilder configuration)
 		{
-			lock (sync)
-			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0)
-					r = Write(configuration, Bus.FormatConfiguration(b.Bus.Configuration.Where(a => a.Key != "Nodes")));
-				return Answer(r);
-			}
+			return With<BusHandle>(hBus, b => Write(configuration, Bus.FormatConfiguration(b.Bus.Configuration.Where(a => a.Key != "Nodes"))));
 		}
 
 		/// <summary>
@@ -257,50 +193,37 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusPassthroughEnter(IntPtr hBus)
 		{
-			lock (sync)
+			return With<BusHandle>(hBus, b =>
 			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0 && b.Passthrough == null)
-					b.Passthrough = new Queue<byte>();
-				return Answer(r);
-			}
+				b.Passthrough = b.Passthrough ?? new Queue<byte>();
+				return Result.Success;
+			});
 		}
 
 		public static uint DDCommBusPassthroughLeave(IntPtr hBus)
 		{
-			lock (sync)
+			return With<BusHandle>(hBus, b =>
 			{
-				BusHandle b;
-				uint r = Find(hBus, out b);
-				if (r == 0 && b.Passthrough == null)
-					r = Result.WrongState;
-				if (r == 0)
-					b.Passthrough = null;
-				return Answer(r);
-			}
+				uint r = b.Passthrough == null ? Result.WrongState : Result.Success;
+				b.Passthrough = null;
+				return r;
+			});
 		}
 
 		public static uint DDCommBusPassthroughWriteWait(IntPtr hBus, RequestPriority priority, byte[] buffer, uint count, out uint written, uint timeout)
 		{
-			BusHandle b;
 			uint n = 0;
-			uint r = FindUnlocked(hBus, out b);
-			if (r == 0)
-				r = RunWait(b, request =>
-				{
-					lock (sync)
-					{
-						if (b.Passthrough == null)
-							return Result.WrongState;
-						foreach (byte data in buffer.Take((int)count))
-							b.Passthrough.Enqueue(data);
-						n = count;
-						return Result.Success;
-					}
-				});
+			uint r = Wait<BusHandle>(hBus, b =>
+			{
+				if (b.Passthrough == null)
+					return Result.WrongState;
+				foreach (byte data in buffer.Take((int)count))
+					b.Passthrough.Enqueue(data);
+				n = count;
+				return Result.Success;
+			});
 			written = n;
-			return Answer(r);
+			return r;
 		}
 
 		/// <summary>
@@ -308,23 +231,17 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommBusPassthroughReadWait(IntPtr hBus, RequestPriority priority, byte[] buffer, uint count, out uint read, uint timeout)
 		{
-			BusHandle b;
 			uint n = 0;
-			uint r = FindUnlocked(hBus, out b);
-			if (r == 0)
-				r = RunWait(b, request =>
-				{
-					lock (sync)
-					{
-						if (b.Passthrough == null)
-							return Result.WrongState;
-						for (; n < count && b.Passthrough.Count > 0; ++n)
-							buffer[n] = b.Passthrough.Dequeue();
-						return Result.Success;
-					}
-				});
+			uint r = Wait<BusHandle>(hBus, b =>
+			{
+				if (b.Passthrough == null)
+					return Result.WrongState;
+				for (; n < count && b.Passthrough.Count > 0; ++n)
+					buffer[n] = b.Passthrough.Dequeue();
+				return Result.Success;
+			});
 			read = n;
-			return Answer(r);
+			return r;
 		}
 	}
 }

@@ -6,6 +6,7 @@ namespace DD.Comm
 	using System.Globalization;
 	using System.IO;
 	using System.Linq;
+	using System.Runtime.CompilerServices;
 	using System.Text;
 
 	public static partial class API
@@ -32,13 +33,19 @@ namespace DD.Comm
 			public string Value = "";
 		}
 
+		/// <summary>
+		/// What a parameter information request read: the row, and how many rows have its number.
+		/// </summary>
 		class ParamInfoObject
 		{
-			/// <summary>
-			/// Null until the request that reads it completes.
-			/// </summary>
-			public ParamRow Row;
-			public ushort Elements;
+			public readonly ParamRow Row;
+			public readonly ushort Elements;
+
+			public ParamInfoObject(ParamRow row, ushort elements)
+			{
+				Row = row;
+				Elements = elements;
+			}
 		}
 
 		/// <summary>
@@ -62,14 +69,7 @@ namespace DD.Comm
 
 		public static uint DDCommNodeClose(IntPtr hNode)
 		{
-			lock (sync)
-			{
-				NodeHandle n;
-				uint r = Find(hNode, out n);
-				if (r == 0)
-					handles.Remove((long)hNode);
-				return Answer(r);
-			}
+			return With<NodeHandle>(hNode, n => Drop(hNode));
 		}
 
 		public static uint DDCommParamAllocate(Param.Type type, out IntPtr hParam)
@@ -84,45 +84,31 @@ namespace DD.Comm
 
 		public static uint DDCommParamSetId(IntPtr hParam, ushort number, ushort index)
 		{
-			lock (sync)
+			return With<ParamObject>(hParam, p =>
 			{
-				ParamObject p;
-				uint r = Find(hParam, out p);
-				if (r == 0)
-				{
-					p.Number = number;
-					p.Index = index;
-				}
-				return Answer(r);
-			}
+				p.Number = number;
+				p.Index = index;
+				return Result.Success;
+			});
 		}
 
 		public static uint DDCommParamGetValue(IntPtr hParam, out string value)
 		{
-			lock (sync)
-			{
-				ParamObject p;
-				uint r = Find(hParam, out p);
-				value = r == 0 ? p.Value : "";
-				return Answer(r);
-			}
+			return Get(hParam, (ParamObject p) => p.Value, out value);
 		}
 
 		/// <summary>
 		/// Null text (a date or time that does not exist) is out of range.
 		/// </summary>
-		static uint SetValue(IntPtr hParam, string text, [System.Runtime.CompilerServices.CallerMemberName] string call = null)
+		static uint SetValue(IntPtr hParam, string text, [CallerMemberName] string call = null)
 		{
-			lock (sync)
+			return With<ParamObject>(hParam, p =>
 			{
-				ParamObject p;
-				uint r = Find(hParam, out p);
-				if (r == 0 && text == null)
-					r = Result.OutOfRange;
-				if (r == 0)
-					p.Value = text;
-				return Answer(r, call);
-			}
+				if (text == null)
+					return Result.OutOfRange;
+				p.Value = text;
+				return Result.Success;
+			}, call);
 		}
 
 		public static uint DDCommParamSetValueText(IntPtr hParam, string value) { return SetValue(hParam, value); }
@@ -192,14 +178,19 @@ namespace DD.Comm
 		}
 
 		/// <summary>
-		/// The row of the param's id, if its type is the param's.
+		/// The param object and the node's row of its id, if the row's type is the param's.
 		/// </summary>
-		static uint FindRow(Node node, ParamObject p, out ParamRow row)
+		static uint FindRow(Node node, IntPtr hParam, out ParamObject param, out ParamRow row)
 		{
-			row = node.Sim.Params.Find(x => x.Number == p.Number && x.Index == p.Index);
-			if (row == null)
-				return Result.NotFound;
-			return row.Type == p.Type ? Result.Success : Result.TypeMismatch;
+			ParamObject p;
+			uint r = Find(hParam, out p);
+			param = p;
+			row = r == 0 ? node.Sim.Params.Find(x => x.Number == p.Number && x.Index == p.Index) : null;
+			if (r == 0 && row == null)
+				r = Result.NotFound;
+			else if (r == 0 && row.Type != p.Type)
+				r = Result.TypeMismatch;
+			return r;
 		}
 
 		/// <summary>
@@ -207,12 +198,14 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommNodeReadParamWait(IntPtr hNode, RequestPriority priority, ref IntPtr hParam, uint count, uint timeout)
 		{
-			return ParamWait(hNode, hParam, (node, p) =>
+			IntPtr handle = hParam;
+			return Wait<NodeHandle>(hNode, n =>
 			{
+				ParamObject p;
 				ParamRow row;
-				uint r = FindRow(node, p, out row);
+				uint r = FindRow(n.Node, handle, out p, out row);
 				if (r == 0)
-					p.Value = node.Values[row];
+					p.Value = n.Node.Values[row];
 				return r;
 			});
 		}
@@ -222,92 +215,54 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommNodeWriteParamWait(IntPtr hNode, RequestPriority priority, ref IntPtr hParam, uint count, uint timeout)
 		{
-			return ParamWait(hNode, hParam, (node, p) =>
+			IntPtr handle = hParam;
+			return Wait<NodeHandle>(hNode, n =>
 			{
+				ParamObject p;
 				ParamRow row;
-				uint r = FindRow(node, p, out row);
+				uint r = FindRow(n.Node, handle, out p, out row);
 				if (r == 0 && !row.InLimits(p.Value))
 					r = Result.OutOfRange;
 				if (r == 0)
-					node.Values[row] = p.Value;
+					n.Node.Values[row] = p.Value;
 				return r;
 			});
 		}
 
-		static uint ParamWait(IntPtr hNode, IntPtr hParam, Func<Node, ParamObject, uint> work, [System.Runtime.CompilerServices.CallerMemberName] string call = null)
-		{
-			NodeHandle n;
-			ParamObject p;
-			uint r = FindUnlocked(hNode, out n);
-			uint rParam = FindUnlocked(hParam, out p);
-			if (r == 0)
-				r = rParam;
-			if (r == 0)
-				r = RunWait(n.Bus, request =>
-				{
-					lock (sync)
-						return work(n.Node, p);
-				});
-			return Answer(r, call);
-		}
-
 		/// <summary>
-		/// Gives the param info handle at once, as hResult; the request fills it in and reports in its arguments
-		/// which of the asked attributes the row has.
+		/// The request reports in its arguments which of the asked attributes the row has, and the param info handle
+		/// that holds them; hResult is not used.
 		/// </summary>
 		public static uint DDCommNodeReadParamInfoAsync2(IntPtr hNode, RequestPriority priority, ushort number, ushort index,
 			ParamInfoAttributeMask attributes, out IntPtr hResult, out IntPtr hRequest, IntPtr context)
 		{
-			NodeHandle n;
-			ParamInfoObject info = new ParamInfoObject();
-			hResult = hRequest = IntPtr.Zero;
-			lock (sync)
-			{
-				uint r = Find(hNode, out n);
-				if (r != 0)
-					return Answer(r);
-				hResult = Add(info);
-			}
-			IntPtr hInfo = hResult;
-			return Answer(RunAsync(n.Bus, request =>
+			hResult = IntPtr.Zero;
+			return Async(hNode, (node, request) =>
 			{
 				lock (sync)
 				{
-					info.Row = n.Node.Sim.Params.Find(x => x.Number == number && x.Index == index);
-					if (info.Row == null)
+					ParamRow row = node.Sim.Params.Find(x => x.Number == number && x.Index == index);
+					if (row == null)
 						return Result.NotFound;
-					info.Elements = (ushort)n.Node.Sim.Params.Count(x => x.Number == number);
-					request.Args.paramAttributeMaskObtained = attributes & info.Row.Attributes;
-					request.Args.hParamInfo = hInfo;
+					request.Args.paramAttributeMaskObtained = attributes & row.Attributes;
+					request.Args.hParamInfo = Add(new ParamInfoObject(row, (ushort)node.Sim.Params.Count(x => x.Number == number)));
 					return Result.Success;
 				}
-			}, out hRequest));
-		}
-
-		static uint FindInfo(IntPtr hParamInfo, out ParamInfoObject info)
-		{
-			lock (sync)
-			{
-				uint r = Find(hParamInfo, out info);
-				return r == 0 && info.Row == null ? Result.WrongState : r;
-			}
+			}, out hRequest);
 		}
 
 		public static uint DDCommParamInfoGetBasicInfo(IntPtr hParamInfo, out Param.Type type, out ushort flags)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			type = r == 0 ? info.Row.Type : Param.Type.String;
-			flags = r == 0 ? info.Row.Flags : (ushort)0;
-			return Answer(r);
+			ParamRow row;
+			uint r = Get(hParamInfo, (ParamInfoObject i) => i.Row, out row);
+			type = r == 0 ? row.Type : Param.Type.String;
+			flags = r == 0 ? row.Flags : (ushort)0;
+			return r;
 		}
 
 		public static uint DDCommParamInfoGetNoOfElements(IntPtr hParamInfo, out ushort elements)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			elements = r == 0 ? info.Elements : (ushort)0;
-			return Answer(r);
+			return Get(hParamInfo, (ParamInfoObject i) => i.Elements, out elements);
 		}
 
 		/// <summary>
@@ -315,74 +270,57 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommParamInfoGetSizeAndUnits(IntPtr hParamInfo, out sbyte size, out Param.PhysicalSize units)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			size = r == 0 ? (sbyte)Simulation.ValueBytes(info.Row.Type, info.Row.Default).Length : (sbyte)0;
-			units = r == 0 ? info.Row.Units : Param.PhysicalSize.None;
-			return Answer(r);
+			ParamRow row;
+			uint r = Get(hParamInfo, (ParamInfoObject i) => i.Row, out row);
+			size = r == 0 ? (sbyte)Simulation.ValueBytes(row.Type, row.Default).Length : (sbyte)0;
+			units = r == 0 ? row.Units : Param.PhysicalSize.None;
+			return r;
 		}
 
 		public static uint DDCommParamInfoGetName(IntPtr hParamInfo, StringBuilder name)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			return Answer(r == 0 ? Write(name, info.Row.Name ?? "") : r);
+			return With<ParamInfoObject>(hParamInfo, i => Write(name, i.Row.Name ?? ""));
 		}
 
 		public static uint DDCommParamInfoGetDescription(IntPtr hParamInfo, StringBuilder description)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			return Answer(r == 0 ? Write(description, info.Row.Description ?? "") : r);
+			return With<ParamInfoObject>(hParamInfo, i => Write(description, i.Row.Description ?? ""));
 		}
 
 		public static uint DDCommParamInfoGetLowerLimit(IntPtr hParamInfo, out uint limit)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			limit = r == 0 ? (uint)(info.Row.Lower ?? 0) : 0;
-			return Answer(r);
+			return Get(hParamInfo, (ParamInfoObject i) => (uint)(i.Row.Lower ?? 0), out limit);
 		}
 
 		public static uint DDCommParamInfoGetUpperLimit(IntPtr hParamInfo, out uint limit)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			limit = r == 0 ? (uint)(info.Row.Upper ?? 0) : 0;
-			return Answer(r);
+			return Get(hParamInfo, (ParamInfoObject i) => (uint)(i.Row.Upper ?? 0), out limit);
 		}
 
 		public static uint DDCommParamInfoGetExtraInfo(IntPtr hParamInfo, out uint extraInfo)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			extraInfo = r == 0 ? info.Row.ExtraInfo ?? 0 : 0;
-			return Answer(r);
+			return Get(hParamInfo, (ParamInfoObject i) => i.Row.ExtraInfo ?? 0, out extraInfo);
 		}
 
 		public static uint DDCommParamInfoGetDefaultValue(IntPtr hParamInfo, byte[] buffer, uint size, out uint actualSize)
 		{
-			ParamInfoObject info;
-			uint r = FindInfo(hParamInfo, out info);
-			byte[] value = r == 0 ? Simulation.ValueBytes(info.Row.Type, info.Row.Default) : new byte[0];
-			actualSize = (uint)value.Length;
-			if (r == 0 && value.Length > size)
-				r = Result.BufferTooSmall;
-			if (r == 0)
+			uint n = 0;
+			uint r = With<ParamInfoObject>(hParamInfo, i =>
+			{
+				byte[] value = Simulation.ValueBytes(i.Row.Type, i.Row.Default);
+				n = (uint)value.Length;
+				if (value.Length > size)
+					return Result.BufferTooSmall;
 				value.CopyTo(buffer, 0);
-			return Answer(r);
+				return Result.Success;
+			});
+			actualSize = n;
+			return r;
 		}
 
 		public static uint DDCommParamInfoRelease(IntPtr hParamInfo)
 		{
-			lock (sync)
-			{
-				ParamInfoObject info;
-				uint r = Find(hParamInfo, out info);
-				if (r == 0)
-					handles.Remove((long)hParamInfo);
-				return Answer(r);
-			}
+			return With<ParamInfoObject>(hParamInfo, i => Drop(hParamInfo));
 		}
 
 		/// <summary>
@@ -392,16 +330,11 @@ namespace DD.Comm
 			uint flags, out IntPtr hRequest, IntPtr context, NotificationFlags notificationFlags)
 		{
 			const int chunk = 256;
-			NodeHandle n;
-			hRequest = IntPtr.Zero;
-			uint r = FindUnlocked(hNode, out n);
-			if (r != 0)
-				return Answer(r);
-			return Answer(RunAsync(n.Bus, request =>
+			return Async(hNode, (node, request) =>
 			{
 				byte[] data;
 				lock (sync)
-					data = n.Node.Sim.FileData(fileName);
+					data = node.Sim.FileData(fileName);
 				if (data == null)
 					return Result.NotFound;
 				try
@@ -425,7 +358,7 @@ namespace DD.Comm
 					return Result.InvalidArgument;
 				}
 				return Result.Success;
-			}, out hRequest));
+			}, out hRequest);
 		}
 
 		/// <summary>
@@ -433,22 +366,16 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommNodeRefreshPCDAsync(IntPtr hNode, RequestPriority priority, out IntPtr hRequest, IntPtr context)
 		{
-			NodeHandle n;
-			hRequest = IntPtr.Zero;
-			uint r = FindUnlocked(hNode, out n);
-			if (r != 0)
-				return Answer(r);
-			return Answer(RunAsync(n.Bus, request =>
+			return Async(hNode, (node, request) =>
 			{
 				lock (sync)
 				{
-					Node node = n.Node;
 					node.Pcd = node.Sim.Pcd.Select(row => Simulation.ValueBytes(row.Type, node.Values[row])
 						.Take(4).Aggregate(0u, (word, b) => word << 8 | b)).ToArray();
 					node.PcdTime = DateTime.UtcNow;
 				}
 				return Result.Success;
-			}, out hRequest));
+			}, out hRequest);
 		}
 
 		/// <summary>
@@ -456,22 +383,20 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommNodeGetPCDWord(IntPtr hNode, uint index, out uint word, out uint ageInMsecs)
 		{
-			lock (sync)
+			uint value = 0, age = 0;
+			uint r = With<NodeHandle>(hNode, n =>
 			{
-				word = ageInMsecs = 0;
-				NodeHandle n;
-				uint r = Find(hNode, out n);
-				if (r == 0 && n.Node.Pcd == null)
-					r = Result.WrongState;
-				else if (r == 0 && index >= n.Node.Pcd.Length)
-					r = Result.OutOfRange;
-				if (r == 0)
-				{
-					word = n.Node.Pcd[index];
-					ageInMsecs = (uint)(DateTime.UtcNow - n.Node.PcdTime).TotalMilliseconds;
-				}
-				return Answer(r);
-			}
+				if (n.Node.Pcd == null)
+					return Result.WrongState;
+				if (index >= n.Node.Pcd.Length)
+					return Result.OutOfRange;
+				value = n.Node.Pcd[index];
+				age = (uint)(DateTime.UtcNow - n.Node.PcdTime).TotalMilliseconds;
+				return Result.Success;
+			});
+			word = value;
+			ageInMsecs = age;
+			return r;
 		}
 	}
 }

@@ -147,6 +147,12 @@ namespace DD.Comm
 			return (IntPtr)lastHandle;
 		}
 
+		static uint Drop(IntPtr handle)
+		{
+			handles.Remove((long)handle);
+			return Result.Success;
+		}
+
 		static uint Ready()
 		{
 			return sim == null ? Result.NotInitialized : Result.Success;
@@ -173,6 +179,30 @@ namespace DD.Comm
 		{
 			lock (sync)
 				return Find(handle, out item);
+		}
+
+		/// <summary>
+		/// A call on the handle's object that needs no request: the step runs under the lock.
+		/// </summary>
+		static uint With<T>(IntPtr handle, Func<T, uint> step, [CallerMemberName] string call = null) where T : class
+		{
+			lock (sync)
+			{
+				T item;
+				uint r = Find(handle, out item);
+				return Answer(r == 0 ? step(item) : r, call);
+			}
+		}
+
+		/// <summary>
+		/// A call that reads one value of the handle's object; the value is the default when the call is refused.
+		/// </summary>
+		static uint Get<T, V>(IntPtr handle, Func<T, V> read, out V value, [CallerMemberName] string call = null) where T : class
+		{
+			V found = default(V);
+			uint r = With<T>(handle, item => { found = read(item); return Result.Success; }, call);
+			value = found;
+			return r;
 		}
 
 		/// <summary>
@@ -216,22 +246,39 @@ namespace DD.Comm
 		}
 
 		/// <summary>
-		/// A ...Wait call: the work and every notification happen on the calling thread before it returns.
+		/// A ...Wait call on the handle's bus or node: the work runs under the lock, and it and every notification
+		/// happen on the calling thread before the call returns.
 		/// </summary>
-		static uint RunWait(BusHandle owner, Func<Request, uint> work)
+		static uint Wait<T>(IntPtr handle, Func<T, uint> work, [CallerMemberName] string call = null) where T : class
 		{
-			return Run(NewRequest(owner), work);
+			T item;
+			uint r = FindUnlocked(handle, out item);
+			if (r == 0)
+				r = Run(NewRequest(item as BusHandle ?? (item as NodeHandle).Bus), request =>
+				{
+					lock (sync)
+						return work(item);
+				});
+			return Answer(r, call);
 		}
 
 		/// <summary>
-		/// An ...Async call: answers pending at once and does the work on a worker thread.
+		/// An ...Async call on a node: answers pending at once; a worker thread does the work, which takes the lock
+		/// itself where it needs it.
 		/// </summary>
-		static uint RunAsync(BusHandle owner, Func<Request, uint> work, out IntPtr hRequest)
+		static uint Async(IntPtr hNode, Func<Node, Request, uint> work, out IntPtr hRequest, [CallerMemberName] string call = null)
 		{
-			Request request = NewRequest(owner);
-			hRequest = request.Handle;
-			ThreadPool.QueueUserWorkItem(delegate { Run(request, work); });
-			return Result.Pending;
+			NodeHandle n;
+			hRequest = IntPtr.Zero;
+			uint r = FindUnlocked(hNode, out n);
+			if (r == 0)
+			{
+				Request request = NewRequest(n.Bus);
+				hRequest = request.Handle;
+				ThreadPool.QueueUserWorkItem(delegate { Run(request, q => work(n.Node, q)); });
+				r = Result.Pending;
+			}
+			return Answer(r, call);
 		}
 
 		static uint Run(Request request, Func<Request, uint> work)
@@ -402,24 +449,12 @@ namespace DD.Comm
 
 		public static uint DDCommRequestGetStatus(IntPtr hRequest, out Status status)
 		{
-			lock (sync)
-			{
-				Request request;
-				uint r = Find(hRequest, out request);
-				status = r == 0 ? request.Status : Status.Queued;
-				return Answer(r);
-			}
+			return Get(hRequest, (Request q) => q.Status, out status);
 		}
 
 		public static uint DDCommRequestGetCompletionCode(IntPtr hRequest, out uint code)
 		{
-			lock (sync)
-			{
-				Request request;
-				uint r = Find(hRequest, out request);
-				code = r == 0 ? request.Code : Result.Pending;
-				return Answer(r);
-			}
+			return Get(hRequest, (Request q) => q.Code, out code);
 		}
 
 		/// <summary>
@@ -427,36 +462,17 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommRequestGetProgressStatus(IntPtr hRequest, out uint progress)
 		{
-			lock (sync)
-			{
-				Request request;
-				uint r = Find(hRequest, out request);
-				progress = r == 0 ? request.Progress : 0;
-				return Answer(r);
-			}
+			return Get(hRequest, (Request q) => q.Progress, out progress);
 		}
 
 		public static uint DDCommRequestGetArgs(IntPtr hRequest, out RequestArgs.ParamInfo args)
 		{
-			lock (sync)
-			{
-				Request request;
-				uint r = Find(hRequest, out request);
-				args = r == 0 ? request.Args : new RequestArgs.ParamInfo();
-				return Answer(r);
-			}
+			return Get(hRequest, (Request q) => q.Args, out args);
 		}
 
 		public static uint DDCommRequestRelease(IntPtr hRequest)
 		{
-			lock (sync)
-			{
-				Request request;
-				uint r = Find(hRequest, out request);
-				if (r == 0)
-					handles.Remove((long)hRequest);
-				return Answer(r);
-			}
+			return With<Request>(hRequest, q => Drop(hRequest));
 		}
 
 		/// <summary>
