@@ -34,14 +34,15 @@ namespace DDCommTestApp
         }
 
         /// <summary>
-        /// Opens the node even when bus creation failed; the bus result is overwritten by the node
-        /// result.
+        /// Creates the bus instance, then opens the node; on node failure the bus is released and
+        /// cleared.
         /// </summary>
         protected uint InstantiateBusNode()
         {
             // create instances of bus and node objects
             uint r = BusInstantiate(m_busId, out m_hBus);
-
+            if (r != Result.NOTIF_CALLER_OK)
+                return r;
             r = NodeOpen(m_hBus, m_nodeAddress, out m_hNode);
             if (r != Result.NOTIF_CALLER_OK)
             {

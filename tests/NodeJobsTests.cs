@@ -112,6 +112,22 @@ namespace DDCommTestApp.Tests
 		}
 
 		[Fact]
+		public void ReadParameterStopsAtABusItCannotGet()
+		{
+			using (AppDriver app = new AppDriver().WithNodes())
+			{
+				app.Select("SIM1", "1");
+				app.Menu("Simple tests", "Terminate DDComm");
+				app.Answer<ReadParameterForm>(d => { });
+				app.Menu("Node", "Read parameter...");
+				app.WaitFor("Function DDCommBusGetHandle(SIM1) returned 0x80000001");
+				System.Threading.Thread.Sleep(200);
+				System.Windows.Forms.Application.DoEvents();
+				Assert.DoesNotContain("DDCommNodeOpen", app.Log);
+			}
+		}
+
+		[Fact]
 		public void ParameterNumbersMustBeNumbersFrom0To65535()
 		{
 			using (AppDriver app = new AppDriver().WithNodes())
