@@ -5,6 +5,7 @@ namespace DD.Comm
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
+	using System.Runtime.CompilerServices;
 	using System.Text;
 
 	public static partial class API
@@ -210,15 +211,21 @@ namespace DD.Comm
 			});
 		}
 
+		/// <summary>
+		/// A ...Wait call on the echo queue of a bus handle in passthrough mode; outside the mode, wrong state.
+		/// </summary>
+		static uint PassthroughWait(IntPtr hBus, Func<Queue<byte>, uint> step, [CallerMemberName] string call = null)
+		{
+			return Wait<BusHandle>(hBus, b => b.Passthrough == null ? Result.WrongState : step(b.Passthrough), call);
+		}
+
 		public static uint DDCommBusPassthroughWriteWait(IntPtr hBus, RequestPriority priority, byte[] buffer, uint count, out uint written, uint timeout)
 		{
 			uint n = 0;
-			uint r = Wait<BusHandle>(hBus, b =>
+			uint r = PassthroughWait(hBus, queue =>
 			{
-				if (b.Passthrough == null)
-					return Result.WrongState;
 				foreach (byte data in buffer.Take((int)count))
-					b.Passthrough.Enqueue(data);
+					queue.Enqueue(data);
 				n = count;
 				return Result.Success;
 			});
@@ -232,12 +239,10 @@ namespace DD.Comm
 		public static uint DDCommBusPassthroughReadWait(IntPtr hBus, RequestPriority priority, byte[] buffer, uint count, out uint read, uint timeout)
 		{
 			uint n = 0;
-			uint r = Wait<BusHandle>(hBus, b =>
+			uint r = PassthroughWait(hBus, queue =>
 			{
-				if (b.Passthrough == null)
-					return Result.WrongState;
-				for (; n < count && b.Passthrough.Count > 0; ++n)
-					buffer[n] = b.Passthrough.Dequeue();
+				for (; n < count && queue.Count > 0; ++n)
+					buffer[n] = queue.Dequeue();
 				return Result.Success;
 			});
 			read = n;

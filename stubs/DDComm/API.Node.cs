@@ -178,19 +178,22 @@ namespace DD.Comm
 		}
 
 		/// <summary>
-		/// The param object and the node's row of its id, if the row's type is the param's.
+		/// A ...Wait call on a param object: the step runs once the node has a row of the param's id and the row's
+		/// type is the param's.
 		/// </summary>
-		static uint FindRow(Node node, IntPtr hParam, out ParamObject param, out ParamRow row)
+		static uint ParamWait(IntPtr hNode, IntPtr hParam, Func<Node, ParamObject, ParamRow, uint> step, [CallerMemberName] string call = null)
 		{
-			ParamObject p;
-			uint r = Find(hParam, out p);
-			param = p;
-			row = r == 0 ? node.Sim.Params.Find(x => x.Number == p.Number && x.Index == p.Index) : null;
-			if (r == 0 && row == null)
-				r = Result.NotFound;
-			else if (r == 0 && row.Type != p.Type)
-				r = Result.TypeMismatch;
-			return r;
+			return Wait<NodeHandle>(hNode, n =>
+			{
+				ParamObject p;
+				uint r = Find(hParam, out p);
+				if (r != 0)
+					return r;
+				ParamRow row = n.Node.Sim.Params.Find(x => x.Number == p.Number && x.Index == p.Index);
+				if (row == null)
+					return Result.NotFound;
+				return row.Type == p.Type ? step(n.Node, p, row) : Result.TypeMismatch;
+			}, call);
 		}
 
 		/// <summary>
@@ -198,15 +201,10 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommNodeReadParamWait(IntPtr hNode, RequestPriority priority, ref IntPtr hParam, uint count, uint timeout)
 		{
-			IntPtr handle = hParam;
-			return Wait<NodeHandle>(hNode, n =>
+			return ParamWait(hNode, hParam, (node, p, row) =>
 			{
-				ParamObject p;
-				ParamRow row;
-				uint r = FindRow(n.Node, handle, out p, out row);
-				if (r == 0)
-					p.Value = n.Node.Values[row];
-				return r;
+				p.Value = node.Values[row];
+				return Result.Success;
 			});
 		}
 
@@ -215,17 +213,12 @@ namespace DD.Comm
 		/// </summary>
 		public static uint DDCommNodeWriteParamWait(IntPtr hNode, RequestPriority priority, ref IntPtr hParam, uint count, uint timeout)
 		{
-			IntPtr handle = hParam;
-			return Wait<NodeHandle>(hNode, n =>
+			return ParamWait(hNode, hParam, (node, p, row) =>
 			{
-				ParamObject p;
-				ParamRow row;
-				uint r = FindRow(n.Node, handle, out p, out row);
-				if (r == 0 && !row.InLimits(p.Value))
-					r = Result.OutOfRange;
-				if (r == 0)
-					n.Node.Values[row] = p.Value;
-				return r;
+				if (!row.InLimits(p.Value))
+					return Result.OutOfRange;
+				node.Values[row] = p.Value;
+				return Result.Success;
 			});
 		}
 
