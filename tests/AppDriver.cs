@@ -23,9 +23,19 @@ namespace DDCommTestApp.Tests
 			Application.DoEvents();
 		}
 
+		Control LogWindow
+		{
+			get { return Form.Controls.Find("logWindow1", true)[0]; }
+		}
+
 		public string Log
 		{
-			get { return Form.Controls.Find("logWindow1", true)[0].Text; }
+			get { return LogWindow.Text; }
+		}
+
+		public string[] LogLines()
+		{
+			return Log.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 		}
 
 		public TreeView Tree
@@ -40,7 +50,7 @@ namespace DDCommTestApp.Tests
 
 		public void ClearLog()
 		{
-			Form.Controls.Find("logWindow1", true)[0].Text = "";
+			LogWindow.Text = "";
 		}
 
 		/// <summary>

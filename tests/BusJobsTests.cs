@@ -112,7 +112,7 @@ namespace DDCommTestApp.Tests
 				app.Menu("Bus", "Get configuration string");
 				app.Menu("Bus", "Reset configuration");
 				app.Menu("Bus", "Get transferable configuration");
-				Assert.Equal(7, app.Log.Split(new string[] { Environment.NewLine }, StringSplitOptions.None).Count(l => l == "No bus selected"));
+				Assert.Equal(7, app.LogLines().Count(l => l == "No bus selected"));
 			}
 		}
 

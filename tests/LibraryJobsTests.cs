@@ -12,9 +12,9 @@ namespace DDCommTestApp.Tests
 	/// </summary>
 	public class LibraryJobsTests
 	{
-		static string[] Lines(string log, string start)
+		static string[] Lines(AppDriver app, string start)
 		{
-			return log.Split(new string[] { Environment.NewLine }, StringSplitOptions.None).Where(l => l.StartsWith(start)).ToArray();
+			return app.LogLines().Where(l => l.StartsWith(start)).ToArray();
 		}
 
 		[Fact]
@@ -65,7 +65,7 @@ namespace DDCommTestApp.Tests
 				Assert.Equal(new string[] {
 					"BusTree: DDComm call failed with return code 0x80000001",
 					"BusTree: DDComm call succeeded",
-					"BusTree: DDComm call failed with return code 0x80000001" }, Lines(app.Log, "BusTree"));
+					"BusTree: DDComm call failed with return code 0x80000001" }, Lines(app, "BusTree"));
 			}
 		}
 
@@ -79,7 +79,7 @@ namespace DDCommTestApp.Tests
 				app.Menu("Simple tests", "Terminate DDComm");
 
 				Assert.Equal(new string[] { "DDCommTerminate succeeded (0x0)", "DDCommTerminate failed (0x80000001)" },
-					Lines(app.Log, "DDCommTerminate"));
+					Lines(app, "DDCommTerminate"));
 			}
 		}
 
@@ -90,7 +90,7 @@ namespace DDCommTestApp.Tests
 			{
 				app.Menu("Composite Tests", "Init and Terminate");
 				Assert.Equal(new string[] { "DDCommInitialize succeeded (0x0)", "DDCommTerminate succeeded (0x0)" },
-					Lines(app.Log, "DDComm"));
+					Lines(app, "DDComm"));
 			}
 		}
 
@@ -109,7 +109,7 @@ namespace DDCommTestApp.Tests
 				Assert.Contains("SIM1: Port=1;Baudrate=9600;Nodes=1,2", shown);
 				Assert.Contains("SIM2: Port=2;Baudrate=19200;Nodes=7", shown);
 				Assert.Equal(new string[] { "DDCommShowConfigurationUI succeeded. User return code = Cancel (0x0)",
-					"DDCommShowConfigurationUI succeeded. User return code = OK (0x0)" }, Lines(app.Log, "DDCommShowConfigurationUI"));
+					"DDCommShowConfigurationUI succeeded. User return code = OK (0x0)" }, Lines(app, "DDCommShowConfigurationUI"));
 			}
 		}
 
@@ -151,7 +151,7 @@ namespace DDCommTestApp.Tests
 
 				Assert.Equal("radioLL" + before, checkedFirst);
 				Assert.Equal("radioLLDebug", checkedAgain);
-				Assert.Equal(new string[] { "Log level set to Debug", "Log level set to " + before }, Lines(app.Log, "Log level"));
+				Assert.Equal(new string[] { "Log level set to Debug", "Log level set to " + before }, Lines(app, "Log level"));
 				Assert.Equal(before, API.DDCommLogGetLevel());
 			}
 		}

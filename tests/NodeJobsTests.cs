@@ -162,7 +162,7 @@ namespace DDCommTestApp.Tests
 				foreach (string job in jobs)
 					app.Menu("Node", job);
 
-				string[] lines = app.Log.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+				string[] lines = app.LogLines();
 				Assert.Equal(7, lines.Count(l => l == "No node selected"));
 				Assert.Equal(7, lines.Count(l => l == "No bus selected"));
 			}
