@@ -217,8 +217,10 @@ namespace DDCommTestApp
 		/// <param name="state"></param>
 		protected void InternalRefreshBuses(object state)
 		{
-			// The network node must already be at index 0, as ResetView provides.
-			TreeNode network = m_view.Nodes[0];
+			// The network node must already be at index 0, as ResetView provides. Off the UI thread
+			// ResetView only posts its clear and add, so the node is read through Invoke, which runs
+			// after them.
+			TreeNode network = m_view.InvokeRequired ? (TreeNode)m_view.Invoke(new Func<TreeNode>(() => m_view.Nodes[0])) : m_view.Nodes[0];
 
             uint busCount = 0;
             uint ret = API.DDCommGetBusCount(ref busCount);

@@ -299,7 +299,7 @@ namespace DDCommTestApp
 			this.Controls.Add(this.label1);
 			this.Name = "ParameterForm";
 			this.Text = "ParameterForm";
-			this.Validating += new System.ComponentModel.CancelEventHandler(this.TextNumber_Validating);
+			this.textParamIndex.Validating += new System.ComponentModel.CancelEventHandler(this.TextNumber_Validating);
 			this.ResumeLayout(false);
 			this.PerformLayout();
 		}

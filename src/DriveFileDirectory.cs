@@ -41,6 +41,7 @@ namespace DDCommTestApp
 			byte[] data = new byte[file.Length];
 			file.Read(data, 0, (int)file.Length);
 			file.Close();
+			FilePath = filePath;
 
 			int i = 0;
 			while (i < data.Length)

@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using DD.Comm;
 using Xunit;
 
 namespace DDCommTestApp.Tests
@@ -95,6 +98,26 @@ namespace DDCommTestApp.Tests
 		{
 			using (AppDriver app = WithBuses())
 			{
+				Assert.Equal(new string[] { "SIM1", "SIM2" }, Children(app.Tree.Nodes[0]));
+			}
+		}
+
+		[Fact]
+		public void EnumerateBusesFromAWorkerThreadFillsTheNewNetworkNode()
+		{
+			using (AppDriver app = new AppDriver())
+			{
+				app.Menu("Simple tests", "Initialize DDComm");
+				BusTree busTree = new BusTree(app.Tree);
+				Task refresh = Task.Run(() => busTree.RefreshBuses(BusTree.Blocking.Yes));
+				Thread.Sleep(200);
+				for (int i = 0; i < 20 || !refresh.IsCompleted; i++)
+				{
+					Application.DoEvents();
+					Thread.Sleep(10);
+				}
+				refresh.Wait();
+				Assert.Equal("Network", app.Tree.Nodes.Cast<TreeNode>().Single().Text);
 				Assert.Equal(new string[] { "SIM1", "SIM2" }, Children(app.Tree.Nodes[0]));
 			}
 		}

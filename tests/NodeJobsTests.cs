@@ -128,15 +128,20 @@ namespace DDCommTestApp.Tests
 		}
 
 		[Fact]
-		public void ParameterNumbersMustBeNumbersFrom0To65535()
+		public void ParameterNumberAndIndexMustBeNumbersFrom0To65535()
 		{
 			using (AppDriver app = new AppDriver().WithNodes())
 			{
 				app.Select("SIM1", "1");
 				bool[] valid = null, validInfo = null;
-				app.Answer<ReadParameterForm>(d => valid = new string[] { "", "abc", "70000", "12" }
-					.Select(text => { d.Controls.Find("textParamNumber", false)[0].Text = text; return d.ValidateChildren(); }).ToArray(),
-					System.Windows.Forms.DialogResult.Cancel);
+				bool validIndex = true;
+				app.Answer<ReadParameterForm>(d =>
+				{
+					valid = new string[] { "", "abc", "70000", "12" }
+						.Select(text => { d.Controls.Find("textParamNumber", false)[0].Text = text; return d.ValidateChildren(); }).ToArray();
+					d.Controls.Find("textParamIndex", false)[0].Text = "abc";
+					validIndex = d.ValidateChildren();
+				}, System.Windows.Forms.DialogResult.Cancel);
 				app.Menu("Node", "Read parameter...");
 				app.Answer<DlgParamDescription>(d => validInfo = new string[] { "", "abc", "70000", "12" }
 					.Select(text => { d.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = text; return d.ValidateChildren(); }).ToArray(),
@@ -144,6 +149,7 @@ namespace DDCommTestApp.Tests
 				app.Menu("Node", "Read parameter information...");
 
 				Assert.Equal(new bool[] { false, false, false, true }, valid);
+				Assert.False(validIndex);
 				Assert.Equal(new bool[] { false, false, false, true }, validInfo);
 			}
 		}
