@@ -116,6 +116,7 @@ namespace DDCommTestApp
 					if (ret != 0) { OnDDCommError(ret); break; }
 					busNode.Nodes.Add(nodeName.ToString());
 				}
+				API.DDCommBusReleaseHandle(handle);
 				msg = String.Format("Bus {0} has no nodes", busNode.Text);
 				new TestNotificationEventArgs(TestNotificationEventArgs.NotificationCode.Completion, msg);
 			}

@@ -989,14 +989,14 @@ namespace DDCommTestApp
 
 			retcode = API.DDCommBusPassthroughEnter(hBus);
 			NotifyFunctionResult("DDCommBusPassthroughEnter", retcode);
-			if ( retcode!=0 ) return;
+			if ( retcode!=0 ) { API.DDCommBusReleaseHandle(hBus); return; }
 			
 			uint bytesWritten = 0;
 			// Six bytes are sent: "test", a newline and a terminating zero.
 			byte[] buffer = new byte[] {(byte)'t', (byte)'e', (byte)'s', (byte)'t', (byte)'\n', (byte)'\0'};
 			retcode = API.DDCommBusPassthroughWriteWait(hBus, API.RequestPriority.VeryHigh, buffer, (uint)buffer.Length, out bytesWritten, 0);
 			NotifyFunctionResult("DDCommBusPassthroughWriteWait \"test\"", retcode);
-			if ( retcode!=0 ) return;
+			if ( retcode!=0 ) { API.DDCommBusPassthroughLeave(hBus); API.DDCommBusReleaseHandle(hBus); return; }
 
 			byte[] buf=new byte[1024];
 			uint uiCount=0;
@@ -1004,7 +1004,7 @@ namespace DDCommTestApp
 			// below.
 			retcode = API.DDCommBusPassthroughReadWait(hBus, API.RequestPriority.VeryHigh, buf, 5, out uiCount, 0);
 			NotifyFunctionResult("DDCommBusPassthroughReadWait", retcode);
-			if ( retcode!=0 ) return;
+			if ( retcode!=0 ) { API.DDCommBusPassthroughLeave(hBus); API.DDCommBusReleaseHandle(hBus); return; }
 
 			// ASCII decoding turns any byte above 127 into '?'.
 			Encoding encoding=Encoding.ASCII;
@@ -1028,6 +1028,9 @@ namespace DDCommTestApp
 
 			retcode = DD.Comm.API.DDCommBusClose(hBus);
 			NotifyFunctionResult("DDCommBusClose", retcode);
+
+			retcode = API.DDCommBusReleaseHandle(hBus);
+			NotifyFunctionResult("DDCommBusReleaseHandle", retcode);
 		}
 
 

@@ -75,7 +75,7 @@ namespace DDCommTestApp
 
         /// <summary>
         /// Starts the param info request and returns; the completion handler releases the bus and
-        /// node.
+        /// node, or this does when no request is pending.
         /// </summary>
         protected override void TestProcedure(Object state)
         {
@@ -103,9 +103,11 @@ namespace DDCommTestApp
                                                 out hRequest,
                                                 System.IntPtr.Zero);
 
-            // The bus and node stay open here whatever the result, even when no request is
-            // pending.
+            // Only a pending result means a request exists; any other result ends the test here,
+            // so the handles are released immediately rather than in the completion handler.
             NotifyFunctionResult("DDCommNodeReadParamInfoAsync", r);
+            if (!Result.IsPending(r))
+                ReleaseBusNode();       // release bus and node
             return;
         }
 

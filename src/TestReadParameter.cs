@@ -126,7 +126,8 @@ namespace DDCommTestApp
             NotifyFunctionResult("DDCommParamGetValue", r);
 			NotifyMessage(String.Format("Parameter {0}[{1}] = {2}", m_paramNumber, m_paramIndex, paramValue));
 
-            // The param object allocated in TestProcedure is not freed here.
+            API.DDCommParamFree(m_hParam);      // free the param object allocated in TestProcedure
+            base.OnDDCommRequestComplete(hRequest, param2);     //notify listeners, and close request
             ReleaseBusNode();       // release bus and node
         }
     }

@@ -26,13 +26,13 @@ namespace DDCommTestApp
         public override string TestName { get { return "TestSequence_RefreshBusNodes"; } }
 
         /// <summary>
-        /// Uses an existing bus handle instead of creating an instance, then opens the bus and
+        /// Creates the bus instance, subscribed to its notifications, then opens the bus and
         /// refreshes its node list synchronously.
         /// </summary>
         protected override void TestProcedure(Object state)
         {
             // create an instance of the bus object
-            uint r = API.DDCommBusGetHandle(m_busId, out m_hBus);
+            uint r = BusInstantiate(m_busId, out m_hBus);
             if (r != Result.NOTIF_CALLER_OK)
             {
                 NotifyFunctionResult("DDCommBusInstantiate", r);
@@ -57,6 +57,7 @@ namespace DDCommTestApp
             r = API.DDCommBusRefreshNodeListWait(  m_hBus,
                                                 m_priority,
                                                 17000);
+            gch.Free();
 
             NotifyFunctionResult("DDCommBusRefreshNodeListWait", r);
         }

@@ -66,8 +66,7 @@ namespace DDCommTestApp
             result = API.DDCommParamSetId(m_hParam, m_paramNumber, m_paramIndex);
             NotifyFunctionResult("DDCommParamSetId", result);
             // Exceptions from value conversion (format, overflow, argument) and from the write are
-            // caught here, reported, and the bus and node released. The allocated parameter handle
-            // is not freed on any path in this method.
+            // caught here, reported, and the bus, node and parameter released.
             try
             {
                 result = SetParamValue(m_hParam, m_paramValueString, m_paramType);
@@ -251,12 +250,14 @@ namespace DDCommTestApp
         }
 
         /// <summary>
-        /// Releases the bus and node once an asynchronous request finishes. ReleaseBusNode checks
-        /// its handles against zero and clears them, so it does no harm if cleanup has already run.
+        /// Closes the request and releases the parameter, bus and node once the request finishes.
+        /// ReleaseBusNode checks its handles against zero and clears them, so it does no harm if
+        /// cleanup has already run.
         /// </summary>
         protected override void OnDDCommRequestComplete(IntPtr hRequest, IntPtr param2)
         {
             NotifyMessage("Callback DDCommRequestComplete");
+            base.OnDDCommRequestComplete(hRequest, param2);     //notify listeners, and close request
             ReleaseBusNode();
         }
 
@@ -279,12 +280,16 @@ namespace DDCommTestApp
             return result;
         }
         /// <summary>
-        /// Closes the node before releasing the bus it belongs to. Both handles are reset to zero
-        /// even if closing fails. The returned result is that of the last call made.
+        /// Frees the parameter, then closes the node before releasing the bus it belongs to. The
+        /// handles are reset to zero even if closing fails. The returned result is that of the last
+        /// close or release.
         /// </summary>
         protected UInt32 ReleaseBusNode()
         {
             UInt32 result = Result.Success;
+            if (m_hParam != IntPtr.Zero)
+                API.DDCommParamFree(m_hParam);
+            m_hParam = new IntPtr();
             if (m_hNode != IntPtr.Zero)
             {
                 result = NodeClose(m_hNode);

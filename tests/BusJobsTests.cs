@@ -145,8 +145,10 @@ namespace DDCommTestApp.Tests
 			using (AppDriver app = WithBuses())
 			{
 				app.Select("SIM1");
+				int held = API.HandlesHeld;
 				app.Menu("Bus", "Scan selected bus");
 				app.WaitFor("Function DDCommBusRefreshNodeListWait returned 0x0 (0x0)");
+				Assert.Equal(held, API.HandlesHeld);
 			}
 		}
 
@@ -155,7 +157,9 @@ namespace DDCommTestApp.Tests
 		{
 			using (AppDriver app = WithBuses())
 			{
+				int held = API.HandlesHeld;
 				app.Menu("Bus", "Enumerate nodes");
+				Assert.Equal(held, API.HandlesHeld);
 				Assert.Empty(Children(app.Tree.Nodes[0].Nodes[0]));
 
 				app.WithNodes();

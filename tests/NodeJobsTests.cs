@@ -48,8 +48,10 @@ namespace DDCommTestApp.Tests
 			using (AppDriver app = new AppDriver().WithNodes())
 			{
 				app.Select("SIM1", "1");
+				int held = API.HandlesHeld;
 				Assert.Equal("1500", Read(app, 1, Param.Type.UInt32));
 				Assert.Contains("has changed status to Completed", app.Log);
+				Assert.Equal(held, API.HandlesHeld);
 				Write(app, 1, Param.Type.UInt32, "2000");
 				app.Select("SIM1", "2");
 				Assert.Equal("1500", Read(app, 1, Param.Type.UInt32));

@@ -82,6 +82,11 @@ namespace DD.Comm
 			}
 		}
 
+		public static uint DDCommParamFree(IntPtr hParam)
+		{
+			return With<ParamObject>(hParam, p => Drop(hParam));
+		}
+
 		public static uint DDCommParamSetId(IntPtr hParam, ushort number, ushort index)
 		{
 			return With<ParamObject>(hParam, p =>

@@ -109,6 +109,14 @@ namespace DD.Comm
 			get { return typeof(API).Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright; }
 		}
 
+		/// <summary>
+		/// The handles given out and not yet released, closed or freed: what a caller's leak leaves behind.
+		/// </summary>
+		internal static int HandlesHeld
+		{
+			get { lock (sync) return handles.Count; }
+		}
+
 		class BusHandle
 		{
 			public readonly Bus Bus;
