@@ -229,6 +229,7 @@ namespace DDCommTestApp
 			// 
 			// btnCancel
 			// 
+			this.btnCancel.CausesValidation = false;
 			this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.btnCancel.Location = new System.Drawing.Point(316, 119);
 			this.btnCancel.Name = "btnCancel";
