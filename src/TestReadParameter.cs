@@ -54,12 +54,15 @@ namespace DDCommTestApp
         }
 
         /// <summary>
-        /// Closes node then bus; both handles are zeroed whether or not they were set, so calling
-        /// twice is harmless.
+        /// Frees the param object, then closes node then bus; the handles are zeroed whether or not
+        /// they were set, so calling twice is harmless.
         /// </summary>
         protected uint ReleaseBusNode()
         {
             uint r = Result.NOTIF_CALLER_OK;
+            if (m_hParam != IntPtr.Zero)
+                API.DDCommParamFree(m_hParam);
+            m_hParam = IntPtr.Zero;
 			// close node and bus objects
 			if (m_hNode != IntPtr.Zero)
 				r = NodeClose(m_hNode);
@@ -126,9 +129,8 @@ namespace DDCommTestApp
             NotifyFunctionResult("DDCommParamGetValue", r);
 			NotifyMessage(String.Format("Parameter {0}[{1}] = {2}", m_paramNumber, m_paramIndex, paramValue));
 
-            API.DDCommParamFree(m_hParam);      // free the param object allocated in TestProcedure
             base.OnDDCommRequestComplete(hRequest, param2);     //notify listeners, and close request
-            ReleaseBusNode();       // release bus and node
+            ReleaseBusNode();       // release param, bus and node
         }
     }
 }
