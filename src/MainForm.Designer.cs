@@ -363,14 +363,14 @@ namespace DDCommTestApp {
 			this.tbExit.Text = "E&xit";
 			this.AutoScaleDimensions = new SizeF(6F, 13F);
 			this.AutoScaleMode = AutoScaleMode.Font;
-			base.ClientSize = new Size(936, 502);
-			base.Controls.Add(this.toolStripContainer1);
-			base.Controls.Add(this.statusStrip1);
-			base.Controls.Add(this.mainMenu);
-			base.MainMenuStrip = this.mainMenu;
-			base.Name = "MainForm";
+			this.ClientSize = new Size(936, 502);
+			this.Controls.Add(this.toolStripContainer1);
+			this.Controls.Add(this.statusStrip1);
+			this.Controls.Add(this.mainMenu);
+			this.MainMenuStrip = this.mainMenu;
+			this.Name = "MainForm";
 			this.Text = "DDComm Test Application";
-			base.FormClosed += new FormClosedEventHandler(MainForm_FormClosed);
+			this.FormClosed += new FormClosedEventHandler(MainForm_FormClosed);
 			this.mainMenu.ResumeLayout(false);
 			this.mainMenu.PerformLayout();
 			this.toolStripContainer1.ContentPanel.ResumeLayout(false);
@@ -386,8 +386,8 @@ namespace DDCommTestApp {
 			this.splitContainer3.ResumeLayout(false);
 			this.splitContainer2.Panel2.ResumeLayout(false);
 			this.splitContainer2.ResumeLayout(false);
-			base.ResumeLayout(false);
-			base.PerformLayout();
+			this.ResumeLayout(false);
+			this.PerformLayout();
 		}
 	}
 }
