@@ -56,7 +56,7 @@ namespace DDCommTestApp
 				// stops, e.g. 10 bytes, length 5 at offset 8.
 				if (i + recordLength <= data.Length)
 				{
-					System.Array.Copy(data, i, record, 0, (int)recordLength);
+					System.Array.Copy(data, i, record, 0, recordLength);
 					m_fileHeader.Add(new DriveFileHeader(record));
 				}
 				i += recordLength;

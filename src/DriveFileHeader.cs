@@ -23,12 +23,12 @@ namespace DDCommTestApp {
         public DriveFileHeader(byte[] header) {
             m_header = header;
             m_headerLen = header[0];
-            m_fileType = (((int)(header[1] << 8)) | header[2]);
-            m_fileVersion = (((int)(header[3] << 8)) | header[4]);
+            m_fileType = (header[1] << 8) | header[2];
+            m_fileVersion = (header[3] << 8) | header[4];
             // Big-endian: bytes 00 00 01 02 give size 258.
-            m_fileSize = ((((uint)header[5] << 24) | ((uint)header[6] << 16)) | ((uint)header[7] << 8)) | header[8];
+            m_fileSize = ((uint)header[5] << 24) | ((uint)header[6] << 16) | ((uint)header[7] << 8) | header[8];
             // Name fills every byte after offset 9; a 9-byte header yields an empty name.
-            m_fileName = Encoding.ASCII.GetString(header, 9, header.Length - HeaderMinSize);
+            m_fileName = Encoding.ASCII.GetString(header, HeaderMinSize, header.Length - HeaderMinSize);
         }
     }
 }
