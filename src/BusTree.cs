@@ -8,7 +8,7 @@ using static DDCommTestApp.TestSequence;
 namespace DDCommTestApp
 {
 	/// <summary>
-	/// Class to expose functionality of an underling TreeView, 
+	/// Class to expose functionality of an underlying TreeView, 
 	/// acting as container for buses and their drive nodes
 	/// </summary>
 	class BusTree : DDCommResultEmitter
@@ -27,7 +27,7 @@ namespace DDCommTestApp
 		TreeView m_view;
 		#endregion // instance variables
 
-		#region methodss
+		#region methods
 		/// <summary>
 		/// Constructor - note that passed in view has to be initialized already...
 		/// 

@@ -50,7 +50,7 @@ namespace DDCommTestApp
 		/// <summary>
 		/// Handles event which is fired when one of underlying radio buttons is checked.
 		/// The event should be fired twice -- once for a button being unchecked and one for 
-		/// the button bing checked
+		/// the button being checked
 		/// </summary>
 		private void OnLoggingLevelChecked(object sender, EventArgs e)
 		{
