@@ -21,7 +21,7 @@ namespace DDCommTestApp
         IntPtr m_hNode = IntPtr.Zero;  // node handle
         String m_nodeFileName = "";
 
-        String m_localDriveDirectoryPath = "";      // full path of drive/directory file to save to
+        String m_localFilePath = "";               // full path of the local file the node file is saved to
         String m_destinationFolder = @"C:\";
         
         public TestReadNodeFile(String busId,
@@ -98,7 +98,7 @@ namespace DDCommTestApp
             }
 
             // build the local path the node file is saved to
-            m_localDriveDirectoryPath = m_destinationFolder + @"\" + m_busId + "." + m_nodeAddress + "." + m_nodeFileName;
+            m_localFilePath = m_destinationFolder + @"\" + m_busId + "." + m_nodeAddress + "." + m_nodeFileName;
 
             // read file asynchronously from node, then wait for completion
             // as soon as completion arrives, cast a ddCommRequestComplete event so listeners can process it
@@ -107,7 +107,7 @@ namespace DDCommTestApp
             r = API.DDCommNodeReadFileAsyncW(m_hNode,
                                            m_priority,
                                            m_nodeFileName,
-                                           m_localDriveDirectoryPath,
+                                           m_localFilePath,
                                            0,  // flags
                                            out hRequest,
                                            System.IntPtr.Zero,
@@ -128,7 +128,7 @@ namespace DDCommTestApp
         {
             // The local path is the one built in TestProcedure, so it is valid only after a read
             // was started.
-            NotifyMessage(String.Format("File received. It was saved as {0}", m_localDriveDirectoryPath));
+            NotifyMessage(String.Format("File received. It was saved as {0}", m_localFilePath));
             base.OnDDCommRequestComplete(hRequest, param2);     //notify listeners (which will dump the received find info)
 
             // Release happens after the base handler has notified listeners, so they still see an
