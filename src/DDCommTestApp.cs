@@ -97,7 +97,6 @@ namespace DDCommTestApp
 
 			cbParamType.Items.Clear();
 			int lb = values.GetLowerBound(0);
-			int ub = values.GetUpperBound(0);
 			for (int n = lb; n < values.Length; ++n) 
 			{
 				cbParamType.Items.Add(values.GetValue(n));
@@ -755,7 +754,7 @@ namespace DDCommTestApp
 			{
 				// Treats 2,000,000 as 100%: 500,000 gives 25, 1,999,999 truncates to 99, and
 				// anything above 2,000,000 reports over 100.
-				uint percentComplete = (uint)((float)progressValue/2000000.0f * 100.0f);
+				uint percentComplete = (uint)(progressValue/2000000.0f * 100.0f);
 				this.NotifyMessage(String.Format("Request 0x{0:X} in progress ({1}%)", hRequest, percentComplete));
 			}
 		}	
@@ -920,12 +919,12 @@ namespace DDCommTestApp
 		private class CompositeTestData 
 		{
 			public TestSequence[] tests;
-			public TestManager _this;
+			public TestManager manager;
 
-			public CompositeTestData(TestManager __this, TestSequence[] _tests)
+			public CompositeTestData(TestManager manager, TestSequence[] tests)
 			{
-				_this = __this;
-				tests = _tests;
+				this.manager = manager;
+				this.tests = tests;
 			}
 		}
 
@@ -936,7 +935,7 @@ namespace DDCommTestApp
 			if (data==null) return;
 			foreach(TestSequence test in data.tests) 
 			{
-				test.TestNotification += new EventHandler<TestSequence.TestNotificationEventArgs>(data._this.test_TestNotification);
+				test.TestNotification += new EventHandler<TestSequence.TestNotificationEventArgs>(data.manager.test_TestNotification);
 				test.ExecuteTest(TestSequence.Mode.Blocking);
 			}
 		}
@@ -1009,18 +1008,16 @@ namespace DDCommTestApp
 
 			// ASCII decoding turns any byte above 127 into '?'.
 			Encoding encoding=Encoding.ASCII;
-			//Convert from one encoding to another.
-			Encoding.Convert(encoding, Encoding.Unicode, buf, 0, (int)uiCount);
 			// get character count of specific encoding binary data
 			int iCharCount=encoding.GetCharCount(buf, 0, (int)uiCount);
 
 			char[] chars=new Char[iCharCount];
-			// decode binary data to atchar[]
+			// decode binary data to a char[]
 			encoding.GetChars(buf, 0, (int)uiCount, chars, 0);
 			// create string
-			string ss=new string(chars);
+			string reply=new string(chars);
 
-			NotifyMessage("The socket said: " + ss + "\n");
+			NotifyMessage("The socket said: " + reply + "\n");
 
 
 			retcode =  API.DDCommBusPassthroughLeave(hBus);
