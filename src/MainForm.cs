@@ -610,9 +610,8 @@ namespace DDCommTestApp
                 return;
 
             // Get read input values from form
-            const ushort zero = 0;
             ushort paramNumber = paramDescription.ParamNumber;
-            TestReadParamInfo t = new TestReadParamInfo(busId, nodeAddr, paramNumber, zero, API.ParamInfoAttributeMask.All);
+            TestReadParamInfo t = new TestReadParamInfo(busId, nodeAddr, paramNumber, 0, API.ParamInfoAttributeMask.All);
             m_testManager.ExecuteTest(t, m_testMode);
         }
 

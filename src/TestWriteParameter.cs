@@ -5,7 +5,7 @@ using DD.Comm;
 
 namespace DDCommTestApp
 {
-    class TestWriteParameter : DDCommTestApp.TestSequence
+    class TestWriteParameter : TestSequence
     {
         const API.RequestPriority m_priority = API.RequestPriority.Normal;
         const uint m_timeout = 10000; // ms - 10 seconds
@@ -275,7 +275,7 @@ namespace DDCommTestApp
             if (result != Result.Success)
             {
                 BusRelease(m_hBus);
-                m_hBus = new IntPtr();
+                m_hBus = IntPtr.Zero;
             }
             return result;
         }
@@ -289,15 +289,15 @@ namespace DDCommTestApp
             UInt32 result = Result.Success;
             if (m_hParam != IntPtr.Zero)
                 API.DDCommParamFree(m_hParam);
-            m_hParam = new IntPtr();
+            m_hParam = IntPtr.Zero;
             if (m_hNode != IntPtr.Zero)
             {
                 result = NodeClose(m_hNode);
             }
-            m_hNode = new IntPtr();
+            m_hNode = IntPtr.Zero;
             if (m_hBus != IntPtr.Zero)
                 result = BusRelease(m_hBus);
-            m_hBus = new IntPtr();
+            m_hBus = IntPtr.Zero;
             return result;
         }
     }
