@@ -12,9 +12,6 @@ namespace DDCommTestApp
     /// </summary>
     class TestSequence_ShowConfigurationUI : TestSequence
     {
-        /// <summary>
-        /// Shows the library's configuration dialog and reports the user's choice.
-        /// </summary>
         private UIFlags m_uiFlags;
         private UIResult m_uiResult;
         /// <summary>
@@ -30,6 +27,9 @@ namespace DDCommTestApp
 
         public override string TestName { get { return "TestSequence_ShowConfigurationUI"; } }
 
+        /// <summary>
+        /// Shows the library's configuration dialog and reports the user's choice.
+        /// </summary>
         protected override void TestProcedure(Object context)
         {
             // The user result is valid only when the call succeeds, so it is printed only then.
